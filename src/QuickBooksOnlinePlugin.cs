@@ -141,7 +141,7 @@ public sealed class QuickBooksOnlinePlugin : IPluginEndpoints, IAccountingSyncPl
     public async Task<PluginStatusReport> GetStatusAsync(CancellationToken ct)
     {
         // Health depends only on whether a company is connected.
-        ConnectionState state = await _connection.DescribeAsync(ct);
+        ConnectionView state = await _connection.DescribeAsync(ct);
         return state.Connected
             ? new PluginStatusReport(PluginHealth.Operational)
             : new PluginStatusReport(PluginHealth.Failed, "QuickBooks Online is not connected.");
@@ -242,9 +242,14 @@ public sealed class QuickBooksOnlinePlugin : IPluginEndpoints, IAccountingSyncPl
         return removed ? PluginReply.NoContent() : PluginReply.Problem(StatusNotFound, "tax_mapping_not_found");
     }
 
-    /// <summary>Reads how far aggregate back-fill has reached.</summary>
-    private async Task<PluginReply> DescribeBackfillAsync(CancellationToken ct) =>
-        PluginReply.Json(await _backfill.DescribeAsync(ct), StatusOk);
+    /// <summary>Reads how far aggregate back-fill has reached, as the admin is shown it.</summary>
+    private async Task<PluginReply> DescribeBackfillAsync(CancellationToken ct)
+    {
+        // A run is under way while the checkpoint holds its start.
+        BackfillCheckpoint checkpoint = await _backfill.DescribeAsync(ct);
+        return PluginReply.Json(
+            new BackfillView(checkpoint.CompletedUpTo, checkpoint.RunStartedAt is not null, checkpoint.LastRunAt), StatusOk);
+    }
 
     /// <summary>Syncs every existing client. Refused unless the plugin was granted billing-documents access.</summary>
     private async Task<PluginReply> RunBackfillAsync(PluginCall call, bool full, CancellationToken ct)

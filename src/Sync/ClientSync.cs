@@ -168,6 +168,3 @@ public sealed class ClientSync
             .ToList();
     }
 }
-
-/// <summary>What one read of a client did.</summary>
-public sealed record ClientSyncReport(string? Error, int Synced, int Pending, int Failed);

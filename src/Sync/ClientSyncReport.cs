@@ -5,4 +5,4 @@ namespace Renrelia.Hostpanel.Plugins.QuickBooksOnline.Sync;
 /// <param name="Synced">Items confirmed by QuickBooks.</param>
 /// <param name="Pending">Items awaiting synchronisation.</param>
 /// <param name="Failed">Items that could not sync.</param>
-public sealed record ClientSyncReport(string Error, int Synced, int Pending, int Failed);
+public sealed record ClientSyncReport(string? Error, int Synced, int Pending, int Failed);

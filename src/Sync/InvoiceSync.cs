@@ -116,8 +116,11 @@ public sealed class InvoiceSync
             State = SyncState.Pending,
         };
 
+        // Each attempt starts from Pending, so a Failed left by an earlier attempt does not stop this
+        // one at the check meant for an edit refused in this same attempt.
         working = working with
         {
+            State = SyncState.Pending,
             Version = document.Version,
             Number = document.Number,
             Total = document.Total,
@@ -140,7 +143,10 @@ public sealed class InvoiceSync
                 document.DocumentId,
                 failure.Code);
 
-            working = working with { State = failure.State, LastError = failure.Code };
+            // The steps save their progress as they go, so the failure is applied to the latest of
+            // those saves from this attempt, which keeps an entity id or a booked payment.
+            var saved = await _records.ReadInvoiceAsync(document.DocumentId, ct).ConfigureAwait(false);
+            working = (saved?.Attempts == working.Attempts ? saved : working) with { State = failure.State, LastError = failure.Code };
         }
 
         // Reached on success and on a recognised failure, so the outcome is always stored,
