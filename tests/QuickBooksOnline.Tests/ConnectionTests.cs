@@ -34,14 +34,23 @@ public sealed class ConnectionTests
     }
 
     [Fact]
-    public async Task RefusedConsentIsReportedAndConnectsNothing()
+    public async Task ReturnsWithoutAGrantAreReportedAndConnectNothing()
     {
-        using var host = new Harness();
+        var clock = new FakeTimeProvider(new DateTimeOffset(2026, 12, 1, 8, 0, 0, TimeSpan.Zero));
+        using var host = new Harness(clock: clock);
 
-        var reply = await host.ReturnAsync(await host.ConsentAsync(approve: false));
+        var declined = await host.ReturnAsync(await host.ConsentAsync(approve: false));
+        var approved = await host.ConsentAsync(approve: true);
+        var unknownCode = await host.ReturnAsync(new Uri(approved.AbsoluteUri.Replace("code=", "code=x")));
+        var late = await host.ConsentAsync(approve: true);
+        clock.Advance(TimeSpan.FromMinutes(11));
+        var expired = await host.ReturnAsync(late);
 
-        Assert.Equal(200, reply.Status);
-        Assert.StartsWith("Access to QuickBooks Online was not granted.", Harness.Text(reply));
+        Assert.Equal(200, declined.Status);
+        Assert.StartsWith("Access to QuickBooks Online was not granted.", Harness.Text(declined));
+        Assert.Equal(200, unknownCode.Status);
+        Assert.StartsWith("QuickBooks Online did not confirm the connection.", Harness.Text(unknownCode));
+        Assert.Equal(400, expired.Status);
         Assert.False(Harness.Json(await host.AdminAsync(PluginRouteMethod.Get, "/connection"))["connected"]!.GetValue<bool>());
     }
 

@@ -29,16 +29,26 @@ public sealed class InvoiceSyncTests
     }
 
     [Fact]
-    public async Task CancellingAnUnpaidInvoiceVoidsIt()
+    public async Task LaterVersionsUpdateTheInvoiceAndItsCustomerThenVoidIt()
     {
         using var host = await ConnectedAsync();
         await host.EventAsync(Harness.Invoice(5));
 
-        await host.EventAsync(Harness.Invoice(5, version: 2, status: BillingDocumentStatus.Cancelled));
+        var edited = Harness.Invoice(5, version: 2, amount: 55m);
+        await host.EventAsync(edited with { Client = edited.Client with { Email = "new@example.test" } });
+        var updated = host.Intuit.Books();
+        await host.EventAsync(Harness.Invoice(5, version: 3, status: BillingDocumentStatus.Cancelled));
+        await host.EventAsync(Harness.Invoice(5, version: 1));
+        var afterStale = await StateAsync(host, 5);
+        await host.EventAsync(Harness.Invoice(5, version: 4));
 
+        Assert.Equal((55m, "1"), (updated["Invoice"]![0]!["TotalAmt"]!.GetValue<decimal>(), updated["Invoice"]![0]!["SyncToken"]!.GetValue<string>()));
+        Assert.Equal("new@example.test", updated["Customer"]![0]!["PrimaryEmailAddr"]!["Address"]!.GetValue<string>());
         var voided = host.Intuit.Books()["Invoice"]![0]!;
         Assert.Equal(("Voided", 0m), (voided["PrivateNote"]!.GetValue<string>(), voided["TotalAmt"]!.GetValue<decimal>()));
-        Assert.Equal("synced", (await host.RowAsync(7, 5))["state"]!.GetValue<string>());
+        Assert.Equal(("synced", null), afterStale);
+        Assert.Equal(("failed", "reopened_after_void"), await StateAsync(host, 5));
+        Assert.Equal(1, host.Count("Invoice"));
     }
 
     [Fact]
