@@ -33,7 +33,7 @@ public sealed partial class IntuitServer : HttpMessageHandler
     private readonly Lock _gate = new();
     private readonly HashSet<string> _codes = [];
     private readonly Dictionary<string, List<JsonObject>> _books = Entities.Values.ToDictionary(name => name, _ => new List<JsonObject>());
-    private readonly Dictionary<string, (HttpStatusCode Status, JsonObject Body)> _replies = [];
+    private readonly Dictionary<string, JsonObject> _replies = [];
     private string? _accessToken;
     private string? _refreshToken;
     private int _lastId;
@@ -209,17 +209,18 @@ public sealed partial class IntuitServer : HttpMessageHandler
             return (HttpStatusCode.BadRequest, Fault("Request has invalid or unsupported property", "2010"));
         }
 
-        // A request id that has written before answers that first reply and writes nothing again.
+        // A request id that has written before answers that first reply and writes nothing again; a
+        // refused write wrote nothing, so only a success is kept.
         var requestId = query["requestid"];
         if (requestId is not null && _replies.TryGetValue(requestId, out var first))
         {
-            return (first.Status, (JsonObject)first.Body.DeepClone());
+            return (HttpStatusCode.OK, (JsonObject)first.DeepClone());
         }
 
         var reply = entity["Id"] is null ? Create(name, entity) : Update(name, entity, query["operation"]);
         if (requestId is not null && reply.Item1 == HttpStatusCode.OK)
         {
-            _replies[requestId] = (reply.Item1, (JsonObject)reply.Item2.DeepClone());
+            _replies[requestId] = (JsonObject)reply.Item2.DeepClone();
         }
 
         return reply;
