@@ -121,10 +121,11 @@ PluginCall Call(string area, string method, string target, IReadOnlyDictionary<s
     var values = new Dictionary<string, string>();
     foreach (var template in templates.Select(template => template.Split('/')).Where(template => template.Length == segments.Length))
     {
-        var captured = template.Zip(segments).Where(pair => pair.First.StartsWith('{')).ToDictionary(pair => pair.First.Trim('{', '}'), pair => pair.Second);
-        if (template.Zip(segments).All(pair => pair.First.StartsWith('{') || pair.First == pair.Second))
+        var pairs = template.Zip(segments).ToList();
+        if (pairs.All(pair => pair.First.StartsWith('{') || pair.First == pair.Second))
         {
-            (route, values) = (string.Join('/', template), captured);
+            route = string.Join('/', template);
+            values = pairs.Where(pair => pair.First.StartsWith('{')).ToDictionary(pair => pair.First.Trim('{', '}'), pair => pair.Second);
         }
     }
 
