@@ -38,6 +38,12 @@ public sealed class InstanceIdentity(IPluginStore store)
         var candidate = Convert.ToHexString(RandomNumberGenerator.GetBytes(IdBytes)).ToLowerInvariant();
         if (_store is IPluginStoreAdvanced advanced)
         {
+            // A malformed value is removed first, or the conditional write would never replace it.
+            if (current is not null)
+            {
+                await _store.RemoveAsync(Key, ct);
+            }
+
             await advanced.SetIfAbsentAsync(Key, candidate, null, ct);
             var won = await _store.GetAsync(Key, ct);
             // Whichever process wrote first is read back; if the stored value still fails the

@@ -120,6 +120,20 @@ public sealed class InvoiceSyncTests
         Assert.Equal(1, host.Count("RefundReceipt"));
     }
 
+    [Fact]
+    public async Task AMalformedInstanceIdIsReplacedOnceAndKept()
+    {
+        using var host = await ConnectedAsync();
+        await host.Store.SetAsync("instance-id", "not-an-id", CancellationToken.None);
+
+        await host.EventAsync(Harness.Invoice(5));
+        var minted = await host.Store.GetAsync("instance-id", CancellationToken.None);
+        await host.EventAsync(Harness.Invoice(6));
+
+        Assert.Matches("^[0-9a-f]{12}$", minted);
+        Assert.Equal(minted, await host.Store.GetAsync("instance-id", CancellationToken.None));
+    }
+
     private static async Task<Harness> ConnectedAsync()
     {
         var host = new Harness();
