@@ -55,7 +55,7 @@ public sealed class ClientSync
         {
             // The vendor was the reason this version stopped. Replaying the event is what lets the
             // next attempt run.
-            throw new SyncDeferredException(record.LastError ?? "vendor_unavailable");
+            throw new SyncDeferredException(record.LastError ?? SyncErrors.VendorUnavailable);
         }
     }
 
@@ -84,7 +84,7 @@ public sealed class ClientSync
         {
             if (pageNumber >= MaxScanPages)
             {
-                error = "scan_limit_reached";
+                error = SyncErrors.ScanLimitReached;
                 break;
             }
             var page = await documents.GetBillingDocumentsAsync(

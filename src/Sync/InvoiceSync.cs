@@ -176,11 +176,11 @@ public sealed class InvoiceSync
         // Online.
         if (record.Voided)
         {
-            return record with { State = SyncState.Failed, LastError = "reopened_after_void" };
+            return record with { State = SyncState.Failed, LastError = SyncErrors.ReopenedAfterVoid };
         }
 
         var mapping = await _mappings.FindAsync(document.Currency, ct).ConfigureAwait(false)
-            ?? throw new MappingMissingException("currency_not_mapped");
+            ?? throw new MappingMissingException(SyncErrors.CurrencyNotMapped);
 
         var taxCodes = TaxCodes.Resolve(document, mapping, await _taxMappings.ListAsync(ct).ConfigureAwait(false));
         var customerId = await _customers
@@ -211,7 +211,7 @@ public sealed class InvoiceSync
             ? record with
             {
                 State = SyncState.NeedsReview,
-                LastError = "payment_reversal_not_booked",
+                LastError = SyncErrors.PaymentReversalNotBooked,
                 SyncedAt = syncedAt,
             }
             : record with
@@ -269,7 +269,7 @@ public sealed class InvoiceSync
         if (record.Payments.Count > 0)
         {
             // Editing a document with a payment against it is refused.
-            return record with { State = SyncState.Failed, LastError = "total_changed_after_payment" };
+            return record with { State = SyncState.Failed, LastError = SyncErrors.TotalChangedAfterPayment };
         }
 
         // Copied to a local so the lambda captures the id already known to be non-null.
@@ -376,7 +376,7 @@ public sealed class InvoiceSync
             return record with
             {
                 State = SyncState.Failed,
-                LastError = "cancelled_after_payment",
+                LastError = SyncErrors.CancelledAfterPayment,
             };
         }
 

@@ -54,7 +54,7 @@ public static class TaxCodes
             // refused rather than having one code picked.
             if (lineCodes.Count != 1)
             {
-                throw new MappingMissingException("tax_codes_differ");
+                throw new MappingMissingException(SyncErrors.TaxCodesDiffer);
             }
 
             codes.Add(lineCodes.Single());
