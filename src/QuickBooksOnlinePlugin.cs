@@ -335,7 +335,7 @@ public sealed class QuickBooksOnlinePlugin : IPluginEndpoints, IAccountingSyncPl
     {
         // The body is handed over unparsed, because the signature covers its exact bytes.
         WebhookOutcome outcome = await _webhooks.ReceiveAsync(
-            call.Body, RequestReader.ReadHeader(call, "intuit-signature"), ct);
+            call.Body, RequestReader.ReadHeader(call, WebhookSignature.HeaderName), ct);
 
         // A duplicate gets the same empty 200 as a first delivery, so a redelivery is
         // acknowledged. A disabled receiver answers 404. Every other outcome, including an invalid

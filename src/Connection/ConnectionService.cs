@@ -57,7 +57,7 @@ public sealed class ConnectionService
             {
                 ("client_id", _clientId),
                 ("response_type", "code"),
-                ("scope", "com.intuit.quickbooks.accounting"),
+                ("scope", IntuitEndpoints.AccountingScope),
                 ("redirect_uri", _redirectUri.AbsoluteUri),
                 ("state", state),
             }

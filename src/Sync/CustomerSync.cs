@@ -42,7 +42,7 @@ public sealed class CustomerSync(QuickBooksSession session, IQuickBooksApi api, 
                     s, QboEntity.Customer,
                     QboDocuments.NewCustomer(displayName, client, currency),
                     RequestIds.CustomerCreate(instance, client.ClientId), null, ct), ct);
-            var id = QboFields.Text(created, "Id")
+            var id = QboFields.Text(created, QboFields.Id)
                 ?? throw new VendorException(VendorFault.InvalidReply);
             // The ledger takes the Id only after QuickBooks returns it; the client may have no
             // record yet, hence the empty ClientRecord.
@@ -66,7 +66,7 @@ public sealed class CustomerSync(QuickBooksSession session, IQuickBooksApi api, 
         await _session.RunAsync<JsonObject?>(async s =>
         {
             var remote = await _api.ReadAsync(s, QboEntity.Customer, customerId, ct);
-            var token = QboFields.Text(remote, "SyncToken")
+            var token = QboFields.Text(remote, QboFields.SyncToken)
                 ?? throw new VendorException(VendorFault.InvalidReply);
             // The fingerprint gives each distinct set of details its own request identifier, while
             // retries of one change reuse it.

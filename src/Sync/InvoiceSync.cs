@@ -431,7 +431,7 @@ public sealed class InvoiceSync
                       && reference.TryGetValue<string>(out var customer)
             ? customer
             : null;
-        var id = QboFields.Text(existing, "Id");
+        var id = QboFields.Text(existing, QboFields.Id);
 
         // An entity of another client, or one without a valid id, is ignored, and the caller
         // creates a new invoice.
@@ -445,11 +445,11 @@ public sealed class InvoiceSync
             ct).ConfigureAwait(false);
 
         // A reply without an Id is treated as invalid rather than stored as an empty id.
-        return QboFields.Text(response, "Id") ?? throw new VendorException(VendorFault.InvalidReply);
+        return QboFields.Text(response, QboFields.Id) ?? throw new VendorException(VendorFault.InvalidReply);
     }
 
     private static string SyncTokenOf(JsonObject entity) =>
-        QboFields.Text(entity, "SyncToken") ?? throw new VendorException(VendorFault.InvalidReply);
+        QboFields.Text(entity, QboFields.SyncToken) ?? throw new VendorException(VendorFault.InvalidReply);
 
     /// <summary>
     /// Lowercases only the first character: a name such as AbcDef becomes "abcDef".

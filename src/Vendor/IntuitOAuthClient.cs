@@ -212,7 +212,7 @@ public sealed class IntuitOAuthClient : IIntuitOAuthClient
     private static VendorFault FaultOf(HttpStatusCode status) => (int)status switch
     {
         >= 500 => VendorFault.ServerError,
-        429 => VendorFault.Throttled,
+        (int)HttpStatusCode.TooManyRequests => VendorFault.Throttled,
         (int)HttpStatusCode.Unauthorized => VendorFault.GrantRejected,
         _ => VendorFault.Rejected,
     };

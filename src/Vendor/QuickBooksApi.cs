@@ -167,7 +167,7 @@ public sealed class QuickBooksApi : IQuickBooksApi
         throw (int)status switch
         {
             >= 500 => new VendorException(VendorFault.ServerError, vendorCode),
-            429 => new VendorException(VendorFault.Throttled, vendorCode, retryAfter),
+            (int)HttpStatusCode.TooManyRequests => new VendorException(VendorFault.Throttled, vendorCode, retryAfter),
             (int)HttpStatusCode.Unauthorized => new VendorException(VendorFault.Unauthorized, vendorCode),
             // An unreadable body on a 200 is an invalid reply; a fault-shaped one is a rejected call.
             (int)HttpStatusCode.OK when root is null => new VendorException(VendorFault.InvalidReply),
