@@ -13,7 +13,7 @@ namespace Renrelia.Hostpanel.Plugins.QuickBooksOnline.Sync;
 /// </summary>
 public sealed class ClientSync
 {
-    private static readonly JsonNamingPolicy Words = JsonNamingPolicy.CamelCase;
+    private static readonly JsonNamingPolicy CamelCase = JsonNamingPolicy.CamelCase;
 
     /// <summary>Pages one request may walk through the host's invoices.</summary>
     public const int MaxScanPages = 1000;
@@ -161,7 +161,7 @@ public sealed class ClientSync
                 record.Total,
                 record.Currency ?? string.Empty,
                 record.PanelStatus ?? string.Empty,
-                Words.ConvertName(record.State.ToString()),
+                CamelCase.ConvertName(record.State.ToString()),
                 record.QboInvoiceId,
                 record.LastError,
                 record.LastAttemptAt))
