@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using Hostpanel.Sdk.Plugins.Accounting;
 using Renrelia.Hostpanel.Plugins.QuickBooksOnline.Vendor;
 
@@ -53,15 +56,15 @@ public static class MappingInput
     /// </summary>
     public static CurrencyMapping? Read(string currency, ReadOnlyMemory<byte> body)
     {
-        System.Text.Json.Nodes.JsonObject? root;
+        JsonObject? root;
         try
         {
             // An empty body, or JSON that is not an object, such as an array, yields null rather
             // than throwing.
             root = body.IsEmpty ? null
-                : System.Text.Json.Nodes.JsonNode.Parse(body.Span) as System.Text.Json.Nodes.JsonObject;
+                : JsonNode.Parse(body.Span) as JsonObject;
         }
-        catch (System.Text.Json.JsonException)
+        catch (JsonException)
         {
             return null;
         }
@@ -95,19 +98,18 @@ public static class MappingInput
     /// <summary>
     /// An identifier an operator typed, which may be a JSON number rather than a string.
     /// </summary>
-    private static string? ReadId(System.Text.Json.Nodes.JsonObject root, string name)
+    private static string? ReadId(JsonObject root, string name)
     {
         var text = ReadText(root, name);
-        return Renrelia.Hostpanel.Plugins.QuickBooksOnline.Vendor.QuickBooksApi.IsEntityId(text)
+        return QuickBooksApi.IsEntityId(text)
             ? text
             : null;
     }
 
-    private static string? ReadText(
-        System.Text.Json.Nodes.JsonObject root, string name)
+    private static string? ReadText(JsonObject root, string name)
     {
         // A missing property, JSON null, an object or an array all read as absent.
-        if (root[name] is not System.Text.Json.Nodes.JsonValue value)
+        if (root[name] is not JsonValue value)
         {
             return null;
         }
@@ -125,7 +127,7 @@ public static class MappingInput
         }
 
         // The invariant culture keeps digits ungrouped, so 1234 becomes "1234".
-        return number.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        return number.ToString(CultureInfo.InvariantCulture);
     }
 
     /// <summary>
