@@ -105,7 +105,7 @@ public sealed class QuickBooksOnlinePlugin : IPluginEndpoints, IAccountingSyncPl
         // callback and the webhook are reachable as Public. Any other area, method and route
         // combination, including a known route with the wrong method, answers 404
         // "route_not_found".
-        PluginReply reply = (call.Area, call.Method, call.Route) switch
+        return (call.Area, call.Method, call.Route) switch
         {
             (PluginArea.Admin, PluginRouteMethod.Get, "/connection") => PluginReply.Json(await _connection.DescribeAsync(ct), StatusOk),
             (PluginArea.Admin, PluginRouteMethod.Post, "/connection/start") => await StartConnectionAsync(ct),
@@ -126,8 +126,6 @@ public sealed class QuickBooksOnlinePlugin : IPluginEndpoints, IAccountingSyncPl
             (PluginArea.Public, PluginRouteMethod.Post, "/webhooks") => await ReceiveWebhookAsync(call, ct),
             _ => PluginReply.Problem(StatusNotFound, "route_not_found")
         };
-
-        return reply;
     }
 
     /// <inheritdoc />

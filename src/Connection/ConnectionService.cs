@@ -63,8 +63,7 @@ public sealed class ConnectionService
             }
             .Select(pair => pair.Item1 + '=' + Uri.EscapeDataString(pair.Item2)));
 
-        var builder = new UriBuilder(IntuitEndpoints.Authorize) { Query = query };
-        return builder.Uri;
+        return new UriBuilder(IntuitEndpoints.Authorize) { Query = query }.Uri;
     }
 
     /// <summary>Finishes the flow for the grant code the merchant returned.</summary>

@@ -48,7 +48,7 @@ public sealed class InstanceIdentity(IPluginStore store)
             var won = await _store.GetAsync(Key, ct);
             // Whichever process wrote first is read back; if the stored value still fails the
             // check, the local candidate is returned.
-            return IsId(won) ? won! : candidate;
+            return IsId(won) ? won : candidate;
         }
 
         // Without a conditional write, the candidate is written unconditionally.

@@ -53,15 +53,15 @@ public sealed class InvoiceSync
         TimeProvider timeProvider,
         ILogger logger)
     {
-        ArgumentNullException.ThrowIfNull(session, nameof(session));
-        ArgumentNullException.ThrowIfNull(api, nameof(api));
-        ArgumentNullException.ThrowIfNull(customers, nameof(customers));
-        ArgumentNullException.ThrowIfNull(mappings, nameof(mappings));
-        ArgumentNullException.ThrowIfNull(taxMappings, nameof(taxMappings));
-        ArgumentNullException.ThrowIfNull(records, nameof(records));
-        ArgumentNullException.ThrowIfNull(instance, nameof(instance));
-        ArgumentNullException.ThrowIfNull(timeProvider, nameof(timeProvider));
-        ArgumentNullException.ThrowIfNull(logger, nameof(logger));
+        ArgumentNullException.ThrowIfNull(session);
+        ArgumentNullException.ThrowIfNull(api);
+        ArgumentNullException.ThrowIfNull(customers);
+        ArgumentNullException.ThrowIfNull(mappings);
+        ArgumentNullException.ThrowIfNull(taxMappings);
+        ArgumentNullException.ThrowIfNull(records);
+        ArgumentNullException.ThrowIfNull(instance);
+        ArgumentNullException.ThrowIfNull(timeProvider);
+        ArgumentNullException.ThrowIfNull(logger);
 
         _session = session;
         _api = api;
@@ -82,7 +82,7 @@ public sealed class InvoiceSync
     /// </summary>
     public async Task<InvoiceSyncRecord> SyncAsync(BillingDocument document, CancellationToken ct)
     {
-        ArgumentNullException.ThrowIfNull(document, nameof(document));
+        ArgumentNullException.ThrowIfNull(document);
 
         if (document.Kind is not BillingDocumentKind.Invoice)
         {

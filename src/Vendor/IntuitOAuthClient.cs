@@ -135,7 +135,7 @@ public sealed class IntuitOAuthClient : IIntuitOAuthClient
         {
             // An empty or malformed body throws JsonException and reads as false. Valid JSON that
             // is not an object, or an error that is not a string, also reads as false.
-            return JsonNode.Parse((ReadOnlySpan<byte>)body) is JsonObject root
+            return JsonNode.Parse(body) is JsonObject root
                 && root["error"] is JsonValue error
                 && error.TryGetValue<string>(out var value)
                 && string.Equals(value, "invalid_grant", StringComparison.Ordinal);
@@ -153,7 +153,7 @@ public sealed class IntuitOAuthClient : IIntuitOAuthClient
         {
             // A valid array, scalar or JSON null leaves root null, and ReadToken then rejects it
             // as InvalidReply.
-            root = JsonNode.Parse((ReadOnlySpan<byte>)body) as JsonObject;
+            root = JsonNode.Parse(body) as JsonObject;
         }
         catch (JsonException)
         {

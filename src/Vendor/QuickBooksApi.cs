@@ -186,7 +186,7 @@ public sealed class QuickBooksApi : IQuickBooksApi
         try
         {
             // A valid array or scalar also yields null, which is treated like an unreadable body.
-            return JsonNode.Parse((ReadOnlySpan<byte>)body) as JsonObject;
+            return JsonNode.Parse(body) as JsonObject;
         }
         catch (JsonException)
         {
