@@ -21,7 +21,7 @@ using System.Text;
 namespace Renrelia.Hostpanel.Plugins.QuickBooksOnline;
 
 /// <summary>
-/// Mirrors Hostpanel client invoices into a QuickBooks Online company as sales receipts. The panel's
+/// Mirrors Hostpanel client invoices into a QuickBooks Online company as invoices. The panel's
 /// own invoices remain the financial record.
 /// </summary>
 public sealed class QuickBooksOnlinePlugin : IPluginEndpoints, IAccountingSyncPlugin, IPluginStatus, IDisposable

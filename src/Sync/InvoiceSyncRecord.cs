@@ -40,12 +40,12 @@ public sealed record InvoiceSyncRecord
     public required int InvoiceId { get; init; }
 
     /// <summary>
-    /// Unsynced / Syncing / Synced / Error.
+    /// Where the row's mirroring stands.
     /// </summary>
     public required SyncState State { get; init; }
 
     /// <summary>
-    /// Bumped on every local edit; a change here flags the row Unsynced again.
+    /// The document version last reported; an older one reported later is ignored.
     /// </summary>
     public long Version { get; init; } = 1L;
 
@@ -81,14 +81,14 @@ public sealed record InvoiceSyncRecord
     public string? SyncedFingerprint { get; init; }
 
     /// <summary>
-    /// Local payment id -> QBO PAYMENT-type id; each local payment maps to
+    /// Local payment id -> QBO Payment id; each local payment maps to
     /// exactly one QBO Payment.
     /// </summary>
     public IReadOnlyDictionary<int, string> Payments { get; init; }
 
     /// <summary>
-    /// Local refund id -> QBO CREDIT_MEMO-type id; each local refund maps to
-    /// exactly one QBO credit memo.
+    /// Local refund id -> QBO RefundReceipt id; each local refund maps to
+    /// exactly one QBO refund receipt.
     /// </summary>
     public IReadOnlyDictionary<int, string> Refunds { get; init; }
 
@@ -98,7 +98,7 @@ public sealed record InvoiceSyncRecord
     public bool Voided { get; init; }
 
     /// <summary>
-    /// Last QBO-side error text.
+    /// The code of the last problem, from QBO or from a rule of the sync.
     /// </summary>
     public string? LastError { get; init; }
 
