@@ -1,5 +1,3 @@
-using Renrelia.Hostpanel.Plugins.QuickBooksOnline.Vendor;
-
 namespace Renrelia.Hostpanel.Plugins.QuickBooksOnline.Connection;
 
 /// <summary>Thrown when a QuickBooks call is made before any company has been linked.</summary>

@@ -1,7 +1,6 @@
 using Renrelia.Hostpanel.Plugins.QuickBooksOnline.Vendor;
 
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Renrelia.Hostpanel.Plugins.QuickBooksOnline.Connection;
 

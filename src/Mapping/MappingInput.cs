@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Hostpanel.Sdk.Plugins.Accounting;
 using Renrelia.Hostpanel.Plugins.QuickBooksOnline.Vendor;
 
 namespace Renrelia.Hostpanel.Plugins.QuickBooksOnline.Mapping;

@@ -1,5 +1,3 @@
-using Renrelia.Hostpanel.Plugins.QuickBooksOnline.Sync;
-
 namespace Renrelia.Hostpanel.Plugins.QuickBooksOnline.Mapping;
 
 #pragma warning disable CS1591

@@ -1,6 +1,3 @@
-using System.Text.Json;
-using Hostpanel.Sdk.Plugins.Store;
-
 namespace Renrelia.Hostpanel.Plugins.QuickBooksOnline.Sync;
 
 /// <summary>

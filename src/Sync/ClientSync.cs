@@ -2,7 +2,6 @@ using System.Text.Json;
 using Hostpanel.Sdk.Plugins.Accounting;
 using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Host;
-using Hostpanel.Sdk.Plugins.Store;
 using Microsoft.Extensions.Logging;
 
 namespace Renrelia.Hostpanel.Plugins.QuickBooksOnline.Sync;
