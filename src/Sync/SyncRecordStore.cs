@@ -46,7 +46,7 @@ public sealed class SyncRecordStore
 
     public async Task<ClientRecord?> ReadClientAsync(int clientId, CancellationToken ct)
     {
-        var bucket = await ReadBucketAsync<ClientRecord>(ClientKey(clientId), ct).ConfigureAwait(true);
+        var bucket = await ReadBucketAsync<ClientRecord>(ClientKey(clientId), ct);
         return bucket.GetValueOrDefault(clientId);
     }
 
@@ -61,10 +61,10 @@ public sealed class SyncRecordStore
         ArgumentNullException.ThrowIfNull(change);
         // The wait sits outside the try. A cancelled wait throws before acquiring, so it never
         // reaches a Release for a permit it never held.
-        await _gate.WaitAsync(ct).ConfigureAwait(true);
+        await _gate.WaitAsync(ct);
         try
         {
-            return await UpdateClientCoreAsync(clientId, change, ct).ConfigureAwait(true);
+            return await UpdateClientCoreAsync(clientId, change, ct);
         }
         finally
         {
@@ -74,7 +74,7 @@ public sealed class SyncRecordStore
 
     public async Task<InvoiceSyncRecord?> ReadInvoiceAsync(int invoiceId, CancellationToken ct)
     {
-        var bucket = await ReadBucketAsync<InvoiceSyncRecord>(InvoiceKey(invoiceId), ct).ConfigureAwait(true);
+        var bucket = await ReadBucketAsync<InvoiceSyncRecord>(InvoiceKey(invoiceId), ct);
         return bucket.GetValueOrDefault(invoiceId);
     }
 
@@ -87,15 +87,15 @@ public sealed class SyncRecordStore
     public async Task SaveInvoiceAsync(InvoiceSyncRecord record, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(record);
-        await _gate.WaitAsync(ct).ConfigureAwait(true);
+        await _gate.WaitAsync(ct);
         try
         {
             var key = InvoiceKey(record.InvoiceId);
-            var bucket = await ReadBucketAsync<InvoiceSyncRecord>(key, ct).ConfigureAwait(true);
+            var bucket = await ReadBucketAsync<InvoiceSyncRecord>(key, ct);
             bucket[record.InvoiceId] = record;
-            await _store.SetAsync(key, JsonSerializer.Serialize(bucket, JsonOptions), ct).ConfigureAwait(true);
+            await _store.SetAsync(key, JsonSerializer.Serialize(bucket, JsonOptions), ct);
 
-            var client = await ReadClientAsync(record.ClientId, ct).ConfigureAwait(true);
+            var client = await ReadClientAsync(record.ClientId, ct);
             // Saving an invoice that is already listed leaves the client shard untouched. The
             // check also keeps ids unique in the set.
             if (client is null || !client.InvoiceIds.Contains(record.InvoiceId))
@@ -106,7 +106,7 @@ public sealed class SyncRecordStore
                     {
                         InvoiceIds = [.. (current?.InvoiceIds ?? []).Append(record.InvoiceId).Order()],
                     },
-                    ct).ConfigureAwait(true);
+                    ct);
             }
         }
         finally
@@ -118,14 +118,14 @@ public sealed class SyncRecordStore
     public async Task<IReadOnlyList<InvoiceSyncRecord>> ListInvoicesAsync(
         int clientId, CancellationToken ct)
     {
-        var client = await ReadClientAsync(clientId, ct).ConfigureAwait(true);
+        var client = await ReadClientAsync(clientId, ct);
         var records = new List<InvoiceSyncRecord>();
         // Ids in one shard are grouped so each shard is read once. For example, ids 3, 47 and 120
         // need only shards i0 and i2.
         foreach (var group in (client?.InvoiceIds ?? []).GroupBy(id => id / BucketSize))
         {
             var bucket = await ReadBucketAsync<InvoiceSyncRecord>(
-                InvoiceKey(group.First()), ct).ConfigureAwait(true);
+                InvoiceKey(group.First()), ct);
             // An id listed for the client but absent from its shard is dropped from the result
             // rather than returned as null.
             records.AddRange(group.Order().Select(
@@ -141,10 +141,10 @@ public sealed class SyncRecordStore
         // The other clients in the bucket are written back untouched, so updating one
         // client never wipes another's record.
         var key = ClientKey(clientId);
-        var bucket = await ReadBucketAsync<ClientRecord>(key, ct).ConfigureAwait(true);
+        var bucket = await ReadBucketAsync<ClientRecord>(key, ct);
         var updated = change(bucket.GetValueOrDefault(clientId));
         bucket[clientId] = updated;
-        await _store.SetAsync(key, JsonSerializer.Serialize(bucket, JsonOptions), ct).ConfigureAwait(true);
+        await _store.SetAsync(key, JsonSerializer.Serialize(bucket, JsonOptions), ct);
         return updated;
     }
 
@@ -163,7 +163,7 @@ public sealed class SyncRecordStore
 
     private async Task<Dictionary<int, T>> ReadBucketAsync<T>(string key, CancellationToken ct)
     {
-        var json = await _store.GetAsync(key, ct).ConfigureAwait(true);
+        var json = await _store.GetAsync(key, ct);
         // A shard never written reads as empty, so the first save creates it.
         if (json is null)
         {
